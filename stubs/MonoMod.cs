@@ -12,7 +12,7 @@ namespace MonoMod.RuntimeDetour.HookGen
     public static class HookEndpointManager
     {
         private static readonly Harmony harmony = new Harmony("MonoMod.RuntimeDetour.HookGen");
-        private static readonly Dictionary<MethodBase, List<Delegate>> hooks = new Dictionary<MethodBase, List<Delegate>>();
+        private static readonly Dictionary<MethodBase, List<(Delegate hook, Delegate orig)>> hooks = new Dictionary<MethodBase, List<(Delegate, Delegate)>>();
 
         // Set just before the innermost orig calls the method again, so that this one call runs
         // the original body.
@@ -28,11 +28,19 @@ namespace MonoMod.RuntimeDetour.HookGen
         {
             if (!hooks.TryGetValue(method, out var chain))
             {
-                hooks[method] = chain = new List<Delegate>();
+                hooks[method] = chain = new List<(Delegate, Delegate)>();
                 harmony.Patch(method, prefix: new HarmonyMethod(typeof(HookEndpointManager).GetMethod(nameof(Prefix), BindingFlags.NonPublic | BindingFlags.Static)));
             }
 
-            chain.Add(hookDelegate);
+            // This hook's orig calls the hook added before it (index - 1), or the original when there is none.
+            var origType = hookDelegate.Method.GetParameters()[0].ParameterType;
+            var origParameters = origType.GetMethod("Invoke").GetParameters().Select(p => Expression.Parameter(p.ParameterType)).ToArray();
+            var callNext = Expression.Call(typeof(HookEndpointManager).GetMethod(nameof(RunChain), BindingFlags.NonPublic | BindingFlags.Static),
+                Expression.Constant(method, typeof(MethodBase)),
+                Expression.Constant(chain.Count - 1),
+                Expression.Convert(origParameters[0], typeof(object)),
+                Expression.NewArrayInit(typeof(object), origParameters.Skip(1).Select(p => Expression.Convert(p, typeof(object)))));
+            chain.Add((hookDelegate, Expression.Lambda(origType, callNext, origParameters).Compile()));
         }
 
         private static bool Prefix(MethodBase __originalMethod, object __instance, object[] __args)
@@ -56,15 +64,7 @@ namespace MonoMod.RuntimeDetour.HookGen
                 return;
             }
 
-            var hook = hooks[method][index];
-            var origType = hook.Method.GetParameters()[0].ParameterType;
-            var origParameters = origType.GetMethod("Invoke").GetParameters().Select(p => Expression.Parameter(p.ParameterType)).ToArray();
-            var callNext = Expression.Call(typeof(HookEndpointManager).GetMethod(nameof(RunChain), BindingFlags.NonPublic | BindingFlags.Static),
-                Expression.Constant(method, typeof(MethodBase)),
-                Expression.Constant(index - 1),
-                Expression.Convert(origParameters[0], typeof(object)),
-                Expression.NewArrayInit(typeof(object), origParameters.Skip(1).Select(p => Expression.Convert(p, typeof(object)))));
-            var orig = Expression.Lambda(origType, callNext, origParameters).Compile();
+            var (hook, orig) = hooks[method][index];
             hook.Method.Invoke(hook.Target, BindingFlags.DoNotWrapExceptions, null, new object[] { orig, self }.Concat(args).ToArray(), null);
         }
     }
