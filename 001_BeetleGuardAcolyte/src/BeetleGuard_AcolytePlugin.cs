@@ -133,7 +133,7 @@ namespace BeetleGuard_Acolyte
                 skin.skinDefParams = skinParams;
                 
                 TryCatchThrow("Icon", () => skin.icon = assetBundle.LoadAsset<Sprite>(@"Assets\SkinMods\BeetleGuard_Acolyte\Icons\BugBoiAcolyteSkinDefIcon.png"));
-                (skin as UnityEngine.Object).name = skinName;
+                skin.name = skinName;
                 skin.nameToken = "BRANELOR_SKIN_BUGBOIACOLYTESKINDEF_NAME";
                 skin.rootObject = mdl;
                 // Index 0 of the controller's skins is used as the base skin. An empty or null

@@ -343,7 +343,7 @@ namespace LormeRio_Huntress
 
         private static void TryAddComponent<T>(GameObject obj) where T : Component
         {
-            if (obj && !(bool)obj.GetComponent<T>())
+            if (obj && !obj.GetComponent<T>())
             {
                 obj.AddComponent<T>();
             }
